@@ -71,7 +71,7 @@ namespace APIVersion
             // Configurar la conexión a la base de datos
             string connectionString = new SqlConnectionStringBuilder
             {
-                DataSource = @"dbserver.example\SQLEXPRESS",
+                DataSource = args.Length > 0 ? args[0] : @"dbserver.example\SQLEXPRESS",
                 IntegratedSecurity = false,
                 UserID = "sa",
                 Password = "<password>",
