@@ -1,0 +1,1 @@
+CREATE TABLE versiones (Id INT IDENTITY(1,1) PRIMARY KEY, version VARCHAR(50), cambios VARCHAR(150));
