@@ -30,8 +30,9 @@ def ejecutar(datos):
         n = datos[i]; nombre = datos[i + 1:i + 1 + 2 * n].decode("utf-16-le"); i += 1 + 2 * n
         estado, tipo = datos[i], datos[i + 1]; i += 2 + 2 + 5  # maximum length, collation
         largo = struct.unpack_from("<H", datos, i)[0]; i += 2
-        valor = None if largo == 0xFFFF else datos[i:i + largo].decode("utf-16-le" if tipo == 0xE7 else "cp1252")
-        i += 0 if largo == 0xFFFF else largo
+        valor = None
+        if largo != 0xFFFF:  # 0xFFFF is NULL
+            valor = datos[i:i + largo].decode("utf-16-le" if tipo == 0xE7 else "cp1252"); i += largo
         if sql is None: sql = valor
         elif nombre:
             if estado & 0x02:
