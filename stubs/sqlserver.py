@@ -63,7 +63,8 @@ class Conexion(socketserver.BaseRequestHandler):
             if tipo == 0x12:  # pre-login: VERSION and ENCRYPTION (not supported)
                 respuesta = bytes([0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF]) + bytes([15, 0, 0, 0, 0, 0]) + b"\x02"
             elif tipo == 0x10:  # login: collation, LOGINACK, DONE
-                programa = b"\x0b" + texto("Stand-in DB")
+                nombre = "Stand-in DB"
+                programa = bytes([len(nombre)]) + texto(nombre)
                 respuesta = struct.pack("<BHBB", 0xE3, 8, 7, 5) + COLACION + b"\0"
                 respuesta += struct.pack("<BHB", 0xAD, 1 + 4 + len(programa) + 4, 1) + bytes([0x74, 0, 0, 4]) + programa + bytes([15, 0, 0, 0])
                 respuesta += done(0)
