@@ -14,10 +14,6 @@ namespace APIVersion
         private static List<Versiones> versiones = new List<Versiones>();
         public static bool AddVersion(Versiones version)
         {
-            // The entry is added to the in-memory list before the insert, so it stays there even
-            // when the database write fails.
-            versiones.Add(version);
-
             try
             {
                 using (SqlConnection conexion = new SqlConnection(Parametros.conexion))
@@ -32,16 +28,18 @@ namespace APIVersion
                         command.Parameters.Add("cambios", SqlDbType.VarChar, 150);
                         command.Parameters["cambios"].Value = version.Notas;
                         command.ExecuteNonQuery();
+                        versiones.Add(version);
 
                         return true;
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
 
-                // Any failure, from opening the connection to the insert, is reported only as
-                // false; the exception is dropped.
+                // Any failure, from opening the connection to the insert, is reported as false;
+                // its message is printed so that the cause is not lost.
+                Console.WriteLine(ex.Message);
                 return false;
             }
             
@@ -73,8 +71,8 @@ namespace APIVersion
             {
                 DataSource = args.Length > 0 ? args[0] : @"dbserver.example\SQLEXPRESS",
                 IntegratedSecurity = false,
-                UserID = "sa",
-                Password = "<password>",
+                UserID = Environment.GetEnvironmentVariable("VERSIONES_USUARIO") ?? string.Empty,
+                Password = Environment.GetEnvironmentVariable("VERSIONES_CLAVE") ?? string.Empty,
 
                 InitialCatalog = "VersionesBD",
             }.ConnectionString;
@@ -111,13 +109,18 @@ namespace APIVersion
                     using (var reader = new StreamReader(request.InputStream, request.ContentEncoding))
                     {
                         string requestBody = await reader.ReadToEndAsync();
-                        // A body of "null" or whitespace deserializes to null, and AddVersion then
-                        // throws on the property access outside its try block, which ends the
-                        // request loop.
-                        Versiones versiones = JsonConvert.DeserializeObject<Versiones>(requestBody);
-                         
-
-                        bool guardado = clsFunciones.AddVersion(versiones);
+                        // A body that is not valid JSON is answered as not saved, so the request
+                        // loop goes on.
+                        bool guardado;
+                        try
+                        {
+                            Versiones versiones = JsonConvert.DeserializeObject<Versiones>(requestBody);
+                            guardado = clsFunciones.AddVersion(versiones);
+                        }
+                        catch (JsonException)
+                        {
+                            guardado = false;
+                        }
 
                         if (guardado) responseString = "{\"message\": \"Producto agregado\"}";
                         else responseString = "{\"message\": \"Error agregando\"}";

@@ -6,7 +6,7 @@ tmp=$(mktemp -d); pasadas=0; fallidas=0
 comprobar() { # nombre, obtenido, esperado
   if [ "$2" = "$3" ]; then pasadas=$((pasadas + 1)); else fallidas=$((fallidas + 1)); echo "FAIL $1: [$2] != [$3]"; fi
 }
-pedir() { curl -s -w ' %{http_code}' "$@"; }
+pedir() { curl -s -m 30 -w ' %{http_code}' "$@"; }
 api=http://localhost:5000/api
 
 # ReadKey needs a terminal: script gives it one, its input a FIFO that this script holds open.
@@ -24,6 +24,7 @@ largo=$(printf 'v%.0s' $(seq 60))
 comprobar "POST guardado" "$(pedir -d '{"Version": "1.2", "Notas": "Primera"}' $api/productos)" '{"message": "Producto agregado"} 201'
 comprobar "POST versión larga" "$(pedir -d '{"Version": "'$largo'", "Notas": "Segunda"}' $api/productos)" '{"message": "Producto agregado"} 201'
 comprobar "POST sin Notas" "$(pedir -d '{"Version": "1.3"}' $api/productos)" '{"message": "Error agregando"} 201'
+comprobar "POST JSON no válido" "$(pedir -d '{"Version": ' $api/productos)" '{"message": "Error agregando"} 201'
 comprobar "filas guardadas" "$(sqlite3 "$tmp/versiones.db" 'SELECT version, cambios FROM versiones')" "1.2|Primera
 ${largo:0:50}|Segunda"
 
