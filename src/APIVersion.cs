@@ -137,12 +137,12 @@ namespace APIVersion
                     // fails and the reply body stays empty. Any GET path is accepted here; only
                     // the prefix check below decides the message.
                     string textoConsulta = request.Url.AbsolutePath.Length >= "/api/getproducto/".Length ? request.Url.AbsolutePath.Substring("/api/getproducto/".Length) : string.Empty;
-                    // 17 is the length of "/api/getproducto/", so path1 holds exactly the prefix
+                    // 17 is the length of "/api/getproducto/", so prefijoRuta holds exactly the prefix
                     // when the path is at least that long.
-                    string path1 = request.Url.AbsolutePath.Length >= 17 ? request.Url.AbsolutePath.Substring(0, 17) : request.Url.AbsolutePath;
+                    string prefijoRuta = request.Url.AbsolutePath.Length >= 17 ? request.Url.AbsolutePath.Substring(0, 17) : request.Url.AbsolutePath;
                     
                          
-                        if (path1 == "/api/getproducto/")
+                        if (prefijoRuta == "/api/getproducto/")
                         {
                             int idProducto;
                             // Only a parsable integer id gets the fixed "found" message; the id
